@@ -104,8 +104,15 @@ namespace Installer.Models
                     {
                         client.DownloadProgressChanged += (sender, e) =>
                         {
-                            timer.Stop();
-                            timer.Start();
+                            try
+                            {
+                                timer.Stop();
+                                timer.Start();
+                            }
+                            catch (ObjectDisposedException)
+                            {
+                                // A late progress event after the download finished: nothing left to time.
+                            }
                         };
 
                         await client.DownloadFileTaskAsync(url, destinationPath);
