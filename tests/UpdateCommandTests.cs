@@ -1,10 +1,13 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using Installer.DataModels;
 using Installer.Helpers;
+using Installer.Models;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -59,10 +62,13 @@ namespace Installer.Tests
             WriteFile(_release, "same.txt", "same");
             WriteFile(_release, "changed.txt", "new");
             WriteFile(_release, Path.Combine("sub folder", "new file.txt"), "new file");
+            WriteFile(_install, Path.Combine("old", "moved.txt"), "moved");
+            WriteFile(_release, Path.Combine("new", "moved.txt"), "moved");
+            WriteFile(_release, " space first.txt", "space");
 
             Assert.Equal(0, RunUpdate(_serverUrl + "/files.json", new StringReader("")));
 
-            Assert.Contains("Downloaded 11 of 11 bytes", _output);
+            Assert.Contains("Downloaded 21 of 21 bytes", _output);
             Assert.Equal(Snapshot(_release), Snapshot(_install));
         }
 
@@ -98,6 +104,28 @@ namespace Installer.Tests
 
             Assert.False(File.Exists(Path.Combine(_root, "outside.txt")));
             Assert.Equal(string.Empty, Snapshot(_install));
+        }
+
+        [Fact]
+        public void Download_FetchesAgainAFileFoundShortAfterTheFirstPass()
+        {
+            string released = WriteFile(_release, "app.txt", "new");
+            string destination = Path.Combine(_root, "downloaded", "app.txt");
+            UpdateFilesDownloaderModel downloader = new UpdateFilesDownloaderModel(new List<DownloadFileConfig>
+            {
+                new DownloadFileConfig
+                {
+                    Url = _serverUrl + "/" + FileSystemHelper.GetMD5FromFile(released) + "/app.txt",
+                    DestinationPath = destination,
+                    Size = 3
+                }
+            });
+            downloader.DownloadingFilesProgressChanged += bytes => File.WriteAllText(destination, "ne");
+            downloader.DownloadingFilesCompleted += () => { };
+
+            downloader.DownloadAsync().GetAwaiter().GetResult();
+
+            Assert.Equal("new", File.ReadAllText(destination));
         }
 
         [Fact]

@@ -34,7 +34,7 @@ namespace Installer.Models
 
             _downloadConfigs = _remoteFileConfigs
                 .Where(x => !_localFileConfigs.Any(y => y.MD5Hash == x.MD5Hash
-                    && Path.GetFileName(y.RelativePath) == Path.GetFileName(x.RelativePath)));
+                    && y.RelativePath.EndsWith(x.RelativePath)));
         }
 
         private List<FileConfig> GenerateLocalFileConfigs()
@@ -113,10 +113,16 @@ namespace Installer.Models
 
             foreach (FileConfig file in _downloadConfigs)
             {
+                string fileName = Path.GetFileName(file.RelativePath);
+                if (fileName[0] == ' ')
+                {
+                    fileName = fileName.Remove(0, 1);
+                }
+
                 string otherFile = Path.Combine(
                     _updateFilesPath,
                     file.MD5Hash,
-                    Path.GetFileName(file.RelativePath));
+                    fileName);
                 string realFile = Path.Combine(_luminarPath, file.RelativePath.TrimStart('\\'));
 
                 if (!IsInsideFolder(_updateFilesPath, otherFile) || !IsInsideFolder(_luminarPath, realFile))
@@ -138,6 +144,8 @@ namespace Installer.Models
                 catch (Exception ex)
                 {
                     LogHelper.Error(ex.Message, null);
+
+                    throw;
                 }
             }
             

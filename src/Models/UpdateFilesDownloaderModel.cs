@@ -16,10 +16,12 @@ namespace Installer.Models
         private long _totalLengthDownloaded;
         private string _fileUrl;
         private readonly List<DownloadFileConfig> _downloadFileConfigs;
+        private readonly List<DownloadFileConfig> _allDownloadFileConfigs;
 
         public UpdateFilesDownloaderModel(List<DownloadFileConfig> downloadFileConfigs)
         {
             _downloadFileConfigs = downloadFileConfigs;
+            _allDownloadFileConfigs = new List<DownloadFileConfig>(downloadFileConfigs);
             Init();
         }
 
@@ -52,7 +54,7 @@ namespace Installer.Models
         private async Task EnsureFilesDownloadedAsync()
         {
             var ignoreFile = "Installer.exe";
-            var notDownloadedFiles = _downloadFileConfigs
+            var notDownloadedFiles = _allDownloadFileConfigs
                 .Where(file => !file.DestinationPath.EndsWith(ignoreFile)
                     && (!File.Exists(file.DestinationPath)
                     || new FileInfo(file.DestinationPath).Length != file.Size))

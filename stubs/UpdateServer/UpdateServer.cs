@@ -1,6 +1,7 @@
 // Stand-in for the update server that publishes releases to the installer. It serves one
 // release folder on 127.0.0.1: /files.json is the manifest (a FileConfig per file) and
-// /<md5>/<name> the release's file with that MD5 and form-decoded name; anything else is 404.
+// /<md5>/<name> the release's file with that MD5 and form-decoded name, whose one leading space the
+// installer leaves out of the request; anything else is 404.
 // Both are computed from the folder on each request. Start: mono UpdateServer.exe <releaseFolder> <port>
 using System;
 using System.Collections.Generic;
@@ -77,8 +78,9 @@ namespace Installer.Stubs
             }
 
             string[] parts = path.TrimStart('/').Split('/');
-            FileConfig match = parts.Length != 2 ? null : manifest.FirstOrDefault(config =>
-                config.MD5Hash == parts[0] && Path.GetFileName(config.RelativePath) == HttpUtility.UrlDecode(parts[1]));
+            string name = parts.Length != 2 ? null : HttpUtility.UrlDecode(parts[1]);
+            FileConfig match = manifest.FirstOrDefault(config => config.MD5Hash == parts[0]
+                && (Path.GetFileName(config.RelativePath) == name || Path.GetFileName(config.RelativePath) == " " + name));
             return match == null ? null : File.ReadAllBytes(Path.Combine(releaseFolder, match.RelativePath));
         }
     }
