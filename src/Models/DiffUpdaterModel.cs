@@ -71,11 +71,7 @@ namespace Installer.Models
 
             foreach (FileConfig config in _downloadConfigs)
             {
-                string fileName = Path.GetFileName(config.RelativePath);
-                if (fileName[0] == ' ')
-                {
-                    fileName = fileName.Remove(0, 1);
-                }
+                string fileName = GetDownloadFileName(config.RelativePath);
 
                 string downloadFileUrl = Path.Combine(
                         updateFilesUrl,
@@ -113,16 +109,10 @@ namespace Installer.Models
 
             foreach (FileConfig file in _downloadConfigs)
             {
-                string fileName = Path.GetFileName(file.RelativePath);
-                if (fileName[0] == ' ')
-                {
-                    fileName = fileName.Remove(0, 1);
-                }
-
                 string otherFile = Path.Combine(
                     _updateFilesPath,
                     file.MD5Hash,
-                    fileName);
+                    GetDownloadFileName(file.RelativePath));
                 string realFile = Path.Combine(_luminarPath, file.RelativePath.TrimStart('\\'));
 
                 if (!IsInsideFolder(_updateFilesPath, otherFile) || !IsInsideFolder(_luminarPath, realFile))
@@ -160,6 +150,17 @@ namespace Installer.Models
                     LogHelper.Error(ex.Message, null);
                 }
             }
+        }
+
+        private static string GetDownloadFileName(string relativePath)
+        {
+            string fileName = Path.GetFileName(relativePath);
+            if (fileName[0] == ' ')
+            {
+                fileName = fileName.Remove(0, 1);
+            }
+
+            return fileName;
         }
 
         private static bool IsInsideFolder(string folder, string path)
