@@ -109,19 +109,19 @@ namespace Installer.Models
 
             foreach (FileConfig file in _downloadConfigs)
             {
-                string otherFile = Path.Combine(
+                string downloadedFile = Path.Combine(
                     _updateFilesPath,
                     file.MD5Hash,
                     GetDownloadFileName(file.RelativePath));
-                string realFile = Path.Combine(_luminarPath, file.RelativePath.TrimStart('\\'));
+                string installedFile = Path.Combine(_luminarPath, file.RelativePath.TrimStart('\\'));
 
-                if (!IsInsideFolder(_updateFilesPath, otherFile) || !IsInsideFolder(_luminarPath, realFile))
+                if (!IsInsideFolder(_updateFilesPath, downloadedFile) || !IsInsideFolder(_luminarPath, installedFile))
                 {
                     LogHelper.Error("Skipping file outside of the target folder: " + file.RelativePath, null);
                     continue;
                 }
 
-                string directory = Path.GetDirectoryName(realFile);
+                string directory = Path.GetDirectoryName(installedFile);
                 if (!Directory.Exists(directory))
                 {
                     Directory.CreateDirectory(directory);
@@ -129,7 +129,7 @@ namespace Installer.Models
 
                 try
                 {
-                    File.Copy(otherFile, realFile, true);
+                    File.Copy(downloadedFile, installedFile, true);
                 }
                 catch (Exception ex)
                 {
