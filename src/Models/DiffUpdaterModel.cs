@@ -86,12 +86,10 @@ namespace Installer.Models
                     continue;
                 }
 
-                long size = config.Size;
-
                 downloadFilesUrls.Add(new DownloadFileConfig
                 {
                     Url = downloadFileUrl,
-                    Size = size,
+                    Size = config.Size,
                     DestinationPath = destinationFilePath
                 });
             }
